@@ -97,7 +97,7 @@ static class Program
     {
         var target = Find(name.Trim());
         if (!target) return false;
-        EventSystem.current.Press(target, EventSystem.Center(target));
+        EventSystem.current.Press(EventSystem.Center(target));
         Loop.Run(2);
         return true;
     }
@@ -162,6 +162,7 @@ static class Program
         if (select is Scrollbar || !select && !tip && !(group && group.alpha < 1)) return null;
         if (go.GetComponent<TMP_InputField>() is TMP_InputField field) return "[search: \"" + field.text + "\"]";
         var parts = go.GetComponentsInChildren<TMP_Text>().Select(x => x.text).Where(x => x.Length > 0).ToList();
+        if (!select && !tip) parts.Insert(0, go.name);
         if (tip && !parts.Contains(tip.titleText) && tip.titleText.Length > 0) parts.Add(tip.titleText);
         foreach (var icon in go.GetComponentsInChildren<Image>().Where(i => i.gameObject.name == "Icon"))
             parts.Add(icon.enabled && icon.sprite ? "icon " + icon.sprite.name : "no icon");

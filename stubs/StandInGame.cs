@@ -219,7 +219,7 @@ namespace StandIn
             return master;
         }
 
-        static void BuildHud(CharacterMaster master)
+        static void BuildHud(CharacterMaster master, BodyIndex bodyIndex)
         {
             Hud = Screen("HUDSimple");
             var hud = Hud.AddComponent<HUD>();
@@ -230,7 +230,7 @@ namespace StandIn
             var board = Rect(Hud.transform, "ScoreboardPanel", 0.03f, 0.05f, 0.97f, 0.9f);
             board.gameObject.AddComponent<Image>().color = new Color(0, 0, 0, 0.6f);
             var list = Rect(board, "PlayerList", 0.01f, 0.05f, 0.4f, 0.95f);
-            Label(Rect(list, "Player", 0, 0.9f, 1, 1), "Text", User.userProfile.fileName + " - " + SurvivorName(User.currentNetworkUser.bodyIndexPreference));
+            Label(Rect(list, "Player", 0, 0.9f, 1, 1), "Text", User.userProfile.fileName + " - " + SurvivorName(bodyIndex));
             Label(Rect(list, "Ally", 0, 0.7f, 1, 0.8f), "Text", "Ally");
             hud.scoreboardPanel = board.gameObject; board.gameObject.SetActive(false);
         }
@@ -244,7 +244,7 @@ namespace StandIn
             var run = new GameObject("Run").AddComponent<Run>();
             foreach (var item in ItemCatalog.defs) if (!unoffered.Contains(item.name)) run.available.Add((int)item.itemIndex);
             User.cachedMaster = Master(User.userProfile.fileName); Ally = Master("Ally");
-            BuildHud(User.cachedMaster);
+            BuildHud(User.cachedMaster, bodyIndex);
             run.Begin();
             NextStage(bodyIndex);
         }

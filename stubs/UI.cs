@@ -124,11 +124,34 @@ namespace UnityEngine.EventSystems
         /// <summary>Stand-in pointer: a press and release on a target with a button.</summary>
         public void Click(GameObject target, PointerEventData.InputButton button)
         {
-            Press(target, Center(target), button);
-            Release();
+            Hover(target);
+            var data = new PointerEventData(this) { position = Center(target), pressPosition = Center(target), button = button, eligibleForClick = true };
+            var select = target.GetComponentInParent<Selectable>();
+            if (select) SetSelectedGameObject(select.gameObject);
+            Execute<IPointerClickHandler>(HandlerOf<IPointerClickHandler>(target), h => h.OnPointerClick(data));
         }
-        public void Press(GameObject target, Vector2 position, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+        /// <summary>Stand-in raycast: the top-most raycast-target graphic under a screen point, inside its masks, not in a group that lets rays through.</summary>
+        public GameObject Raycast(Vector2 position)
         {
+            GameObject hit = null;
+            foreach (var canvas in StandIn.Loop.Components.OfType<Canvas>().Where(c => c && c.isActiveAndEnabled && c.rootCanvas == c).ToArray())
+                foreach (var graphic in canvas.GetComponentsInChildren<Graphic>())
+                {
+                    if (!graphic.raycastTarget || !graphic.isActiveAndEnabled) continue;
+                    bool inside = true;
+                    for (var t = graphic.transform; t != null && inside; t = t.parent)
+                        if (t == graphic.transform || t.GetComponent<RectMask2D>()) inside = ((RectTransform)t).rect.Contains(t.InverseTransformPoint(position));
+                        else if (t.GetComponent<CanvasGroup>() is CanvasGroup group && group && !group.blocksRaycasts) inside = false;
+                    if (inside) hit = graphic.gameObject;
+                }
+            return hit;
+        }
+
+        /// <summary>Stand-in pointer: a press at a screen point, on whatever the raycast hits there.</summary>
+        public void Press(Vector2 position, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+        {
+            var target = Raycast(position);
+            if (!target) return;
             Hover(target);
             pointer = new PointerEventData(this) { position = position, pressPosition = position, button = button, eligibleForClick = true,
                 pointerPress = HandlerOf<IPointerClickHandler>(target), pointerDrag = HandlerOf<IDragHandler>(target) };
