@@ -14,8 +14,8 @@ using UnityEngine.UI;
 
 static class Program
 {
-    const string Help = "actions: survivor NAME | click|rclick|hover [ctrl] TARGET [in PANEL] | drag TARGET -> TARGET | press TARGET | move TARGET | release |\n" +
-        "  type TEXT | key KEY | hold KEY | unhold KEY | run [SURVIVOR] | stage | cube TIER | pickup ITEM [N] [temp|rental|ally] | client | endrun | wait SECONDS | show | quit";
+    const string Help = "actions: survivor NAME | click|rclick|hover [ctrl] TARGET [in PANEL] | drag TARGET -> TARGET | press TARGET | move TARGET | release | " +
+        "type TEXT | key KEY | hold KEY | unhold KEY | run [SURVIVOR] | stage | cube TIER | pickup ITEM [N] [temp|rental|ally] | client | endrun | wait SECONDS | show | quit";
 
     static int Main(string[] args)
     {

@@ -362,6 +362,19 @@ namespace RoR2.UI
     }
 }
 
+namespace StandIn
+{
+    /// <summary>Stand-in for MonoMod's hook chains: the game's method runs inside every hook added to it, the last added outermost.</summary>
+    static class Hooks
+    {
+        internal static TOrig Chain<THook, TOrig>(List<THook> hooks, TOrig body, Func<THook, TOrig, TOrig> wrap)
+        {
+            foreach (var hook in hooks.ToArray()) body = wrap(hook, body);
+            return body;
+        }
+    }
+}
+
 namespace On.RoR2
 {
     public static class PickupPickerController
@@ -372,11 +385,8 @@ namespace On.RoR2
             global::RoR2.NetworkUIPromptController networkUIPromptController, global::RoR2.LocalUser localUser, global::RoR2.CameraRigController cameraRigController);
         static readonly List<hook_OnDisplayBegin> hooks = new List<hook_OnDisplayBegin>();
         public static event hook_OnDisplayBegin OnDisplayBegin { add => hooks.Add(value); remove => hooks.Remove(value); }
-        internal static orig_OnDisplayBegin Chain(orig_OnDisplayBegin body)
-        {
-            foreach (var hook in hooks.ToArray()) { var inner = body; body = (self, prompt, user, camera) => hook(inner, self, prompt, user, camera); }
-            return body;
-        }
+        internal static orig_OnDisplayBegin Chain(orig_OnDisplayBegin body) =>
+            global::StandIn.Hooks.Chain(hooks, body, (hook, inner) => (self, prompt, user, camera) => hook(inner, self, prompt, user, camera));
     }
 
     public static class GenericPickupController
@@ -385,11 +395,8 @@ namespace On.RoR2
         public delegate void hook_HandlePickupMessage(orig_HandlePickupMessage orig, global::UnityEngine.Networking.NetworkMessage netMsg);
         static readonly List<hook_HandlePickupMessage> hooks = new List<hook_HandlePickupMessage>();
         public static event hook_HandlePickupMessage HandlePickupMessage { add => hooks.Add(value); remove => hooks.Remove(value); }
-        internal static orig_HandlePickupMessage Chain(orig_HandlePickupMessage body)
-        {
-            foreach (var hook in hooks.ToArray()) { var inner = body; body = message => hook(inner, message); }
-            return body;
-        }
+        internal static orig_HandlePickupMessage Chain(orig_HandlePickupMessage body) =>
+            global::StandIn.Hooks.Chain(hooks, body, (hook, inner) => message => hook(inner, message));
     }
 }
 
@@ -401,10 +408,7 @@ namespace On.RoR2.UI
         public delegate void hook_OnInventoryChanged(orig_OnInventoryChanged orig, global::RoR2.UI.ItemInventoryDisplay self);
         static readonly List<hook_OnInventoryChanged> hooks = new List<hook_OnInventoryChanged>();
         public static event hook_OnInventoryChanged OnInventoryChanged { add => hooks.Add(value); remove => hooks.Remove(value); }
-        internal static orig_OnInventoryChanged Chain(orig_OnInventoryChanged body)
-        {
-            foreach (var hook in hooks.ToArray()) { var inner = body; body = self => hook(inner, self); }
-            return body;
-        }
+        internal static orig_OnInventoryChanged Chain(orig_OnInventoryChanged body) =>
+            global::StandIn.Hooks.Chain(hooks, body, (hook, inner) => self => hook(inner, self));
     }
 }
