@@ -32,7 +32,6 @@ namespace UnityEngine
             copy.transform.SetParent(parent, worldPositionStays);
             return (T)map[original];
         }
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
     }
 
     public class ScriptableObject : Object { }
@@ -111,7 +110,6 @@ namespace UnityEngine
             if (routine.MoveNext()) StandIn.Loop.Coroutines.Add(coroutine);
             return coroutine;
         }
-        public void StopCoroutine(Coroutine coroutine) => StandIn.Loop.Coroutines.Remove(coroutine);
         internal override Object Copy() { var copy = (MonoBehaviour)base.Copy(); copy.awoken = copy.started = copy.live = false; return copy; }
     }
 
@@ -119,10 +117,9 @@ namespace UnityEngine
     {
         internal Transform parentTransform; internal List<Transform> children = new List<Transform>();
         public Vector3 localScale = Vector3.one;
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public void SetParent(Transform value) => SetParent(value, true);
         public void SetParent(Transform value, bool worldPositionStays)
         {
             parentTransform?.children.Remove(this);
@@ -145,7 +142,6 @@ namespace UnityEngine
         public bool IsChildOf(Transform ancestor) { for (var t = this; t != null; t = t.parentTransform) if (t == ancestor) return true; return false; }
         public virtual Vector3 localPosition { get; set; }
         public Vector3 lossyScale { get { var s = localScale; for (var t = parentTransform; t != null; t = t.parentTransform) s = Vector3.Scale(s, t.localScale); return s; } }
-        public Vector3 position => parentTransform ? parentTransform.TransformPoint(localPosition) : localPosition;
         public Vector3 TransformPoint(Vector3 point)
         {
             var local = localPosition + Vector3.Scale(localScale, point);
@@ -204,9 +200,7 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object o) => o is Vector2 v && v == this;
@@ -273,7 +267,6 @@ namespace UnityEngine
     {
         public const float Deg2Rad = (float)(Math.PI / 180);
         public static float Min(float a, float b) => Math.Min(a, b);
-        public static float Max(float a, float b) => Math.Max(a, b);
         public static float Abs(float v) => Math.Abs(v);
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
@@ -284,11 +277,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime => StandIn.Loop.Step;
         public static float unscaledDeltaTime => StandIn.Loop.Step;
-        public static float time => StandIn.Loop.Now;
         public static float unscaledTime => StandIn.Loop.Now;
-        public static int frameCount => StandIn.Loop.Frames;
     }
 
     public enum KeyCode
@@ -344,7 +334,6 @@ namespace StandIn
     {
         public static float Step = 0.05f;
         public static float Now { get; private set; }
-        public static int Frames { get; private set; }
         public static readonly List<Component> Components = new List<Component>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         static readonly List<Action> later = new List<Action>();
@@ -445,7 +434,7 @@ namespace StandIn
 
         public static void Frame()
         {
-            Frames++; Now += Step;
+            Now += Step;
             var pending = later.ToArray(); later.Clear();
             foreach (var action in pending) action();
             BeforeUpdate?.Invoke();

@@ -71,13 +71,13 @@ namespace RoR2
         public static readonly PickupIndex none = new PickupIndex(-1);
     }
 
-    public class PickupDef { public PickupIndex pickupIndex; public ItemIndex itemIndex = ItemIndex.None; }
+    public class PickupDef { public ItemIndex itemIndex = ItemIndex.None; }
 
     public static class PickupCatalog
     {
         public static PickupIndex FindPickupIndex(ItemIndex itemIndex) => itemIndex >= 0 ? new PickupIndex((int)itemIndex) : PickupIndex.none;
         public static PickupDef GetPickupDef(PickupIndex index) =>
-            ItemCatalog.GetItemDef((ItemIndex)index.value) ? new PickupDef { pickupIndex = index, itemIndex = (ItemIndex)index.value } : null;
+            ItemCatalog.GetItemDef((ItemIndex)index.value) ? new PickupDef { itemIndex = (ItemIndex)index.value } : null;
     }
 
     public struct UniquePickup
@@ -239,7 +239,7 @@ namespace RoR2
             var writer = new NetworkWriter(); writer.Write(0x00100004u);
             new PickupMessage { masterGameObject = master.gameObject, pickupState = pickup, addedQuantity = quantity }.Serialize(writer);
             var reader = new NetworkReader(writer.ToArray()); reader.ReadBytes(4);
-            HandlePickupMessage(new NetworkMessage { msgType = 16, reader = reader });
+            HandlePickupMessage(new NetworkMessage { reader = reader });
         }
 
         public static void HandlePickupMessage(NetworkMessage netMsg) => On.RoR2.GenericPickupController.Chain(Receive)(netMsg);
@@ -274,11 +274,11 @@ namespace RoR2.UI
 
     public class TooltipProvider : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
-        public string titleToken = "", bodyToken = "", overrideTitleText = "", overrideBodyText = "";
+        public string titleToken = "", overrideTitleText = "", overrideBodyText = "";
         public Color titleColor = Color.white, bodyColor = Color.white;
         public bool AllowTooltipOnNavigationSelect { get; set; } = true;
         public string titleText => string.IsNullOrEmpty(overrideTitleText) ? Language.GetString(titleToken) : overrideTitleText;
-        public string bodyText => string.IsNullOrEmpty(overrideBodyText) ? Language.GetString(bodyToken) : overrideBodyText;
+        public string bodyText => overrideBodyText;
         public void OnPointerEnter(PointerEventData eventData) => TooltipController.shownProvider = this;
         public void OnPointerExit(PointerEventData eventData) => TooltipController.RemoveTooltip(this);
         void OnDisable() => TooltipController.RemoveTooltip(this);
@@ -297,7 +297,7 @@ namespace RoR2.UI
         void Start() { var text = GetComponent<TextMeshProUGUI>(); if (text) text.text = Language.GetString(token); }
     }
 
-    public class ViewableTag : MonoBehaviour { public string viewableName; }
+    public class ViewableTag : MonoBehaviour { }
 
     public class CharacterSelectController : MonoBehaviour { public GameObject loadoutHeaderButton; }
 
@@ -350,7 +350,6 @@ namespace RoR2.UI
         static readonly List<HUD> instances = new List<HUD>();
         public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = instances.AsReadOnly();
         public GameObject scoreboardPanel;
-        public ItemInventoryDisplay itemInventoryDisplay;
         bool tabHeld;
         void OnEnable() => instances.Add(this);
         void OnDisable() => instances.Remove(this);

@@ -51,7 +51,7 @@ namespace UnityEngine.Networking
         public virtual void Serialize(NetworkWriter writer) { }
     }
 
-    public class NetworkMessage { public short msgType; public NetworkReader reader; }
+    public class NetworkMessage { public NetworkReader reader; }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
@@ -148,8 +148,6 @@ namespace BepInEx.Bootstrap
     /// <summary>Stand-in chainloader: loads each [BepInPlugin] class from the DLLs in BepInEx/plugins onto one manager object.</summary>
     public static class Chainloader
     {
-        public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
-        public static GameObject ManagerObject { get; private set; }
         public static void Initialize(string gameRoot) => Paths.SetGameRoot(gameRoot);
         public static void Start()
         {
@@ -159,7 +157,7 @@ namespace BepInEx.Bootstrap
                 var file = Path.Combine(Paths.PluginPath, new AssemblyName(args.Name).Name + ".dll");
                 return File.Exists(file) ? Assembly.LoadFrom(file) : null;
             };
-            ManagerObject = new GameObject("BepInEx_Manager");
+            var manager = new GameObject("BepInEx_Manager");
             foreach (var file in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f))
             {
                 Type[] types;
@@ -173,7 +171,7 @@ namespace BepInEx.Bootstrap
                 {
                     var info = type.GetCustomAttribute<BepInPlugin>();
                     Console.WriteLine($"[Info   :   BepInEx] Loading [{info.Name} {info.Version}]");
-                    Plugins.Add((BaseUnityPlugin)ManagerObject.AddComponent(type));
+                    manager.AddComponent(type);
                 }
             }
         }

@@ -66,7 +66,7 @@ namespace StandIn
         {
             foreach (var root in Loop.Components.Where(c => c).Select(c => c.gameObject).Where(g => g.transform.parent == null).Distinct().ToArray())
                 Object.Destroy(root);
-            LocalUserManager.users.Clear(); Chainloader.Plugins.Clear(); Input.held.Clear(); Input.down.Clear();
+            LocalUserManager.users.Clear(); Input.held.Clear(); Input.down.Clear();
             NetworkServer.active = true; TooltipController.shownProvider = null; stageCount = 0;
         }
 
@@ -177,7 +177,7 @@ namespace StandIn
                 var label = button.GetComponentInChildren<TextMeshProUGUI>();
                 label.gameObject.AddComponent<LanguageTextMeshController>().token = "LOBBY_" + name.ToUpperInvariant();
                 button.gameObject.AddComponent<ButtonSkinController>();
-                button.gameObject.AddComponent<ViewableTag>().viewableName = "/Lobby/" + name;
+                button.gameObject.AddComponent<ViewableTag>();
                 var root = Rect(panels, name + "Panel", 0, 0, 1, 1);
                 Label(root, "Text", name == "Loadout" ? "Primary, secondary, utility and special skills" : "The chosen survivor's story");
                 navigation.headers.Add(new HGHeaderNavigationController.Header { headerName = name, headerButton = button, tmpHeaderText = label, headerRoot = root.gameObject });
@@ -225,8 +225,7 @@ namespace StandIn
             var hud = Hud.AddComponent<HUD>();
             var display = Rect(Hud.transform, "InventoryDisplay", 0.25f, 0.92f, 0.75f, 0.99f);
             display.gameObject.AddComponent<TextMeshProUGUI>().raycastTarget = false;
-            hud.itemInventoryDisplay = display.gameObject.AddComponent<ItemInventoryDisplay>();
-            hud.itemInventoryDisplay.SetSubject(master.inventory);
+            display.gameObject.AddComponent<ItemInventoryDisplay>().SetSubject(master.inventory);
             var board = Rect(Hud.transform, "ScoreboardPanel", 0.03f, 0.05f, 0.97f, 0.9f);
             board.gameObject.AddComponent<Image>().color = new Color(0, 0, 0, 0.6f);
             var list = Rect(board, "PlayerList", 0.01f, 0.05f, 0.4f, 0.95f);

@@ -198,8 +198,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => tint; set => tint = value; }
         public bool raycastTarget = true;
         public Material material;
-        /// <summary>Stand-in: vertices of the last mesh built for this graphic (nothing is drawn).</summary>
-        public int vertexCount { get; private set; }
         public RectTransform rectTransform => (RectTransform)transform;
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
         protected virtual void OnPopulateMesh(VertexHelper vh)
@@ -209,7 +207,7 @@ namespace UnityEngine.UI
             vh.AddVert(new Vector3(r.xMax, r.yMax), color, Vector2.zero); vh.AddVert(new Vector3(r.xMax, r.yMin), color, Vector2.zero);
             vh.AddTriangle(0, 1, 2); vh.AddTriangle(2, 3, 0);
         }
-        internal void Rebuild() { var vh = new VertexHelper(); OnPopulateMesh(vh); vertexCount = vh.currentVertCount; }
+        internal void Rebuild() => OnPopulateMesh(new VertexHelper());
     }
 
     public class MaskableGraphic : Graphic { }
@@ -228,11 +226,10 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1, fadeDuration = 0.1f
+            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f)
         };
     }
 
@@ -284,7 +281,7 @@ namespace UnityEngine.UI
     }
 
     public sealed class LayoutElement : UIBehaviour
-    { public float minWidth = -1, preferredWidth = -1, flexibleWidth = -1, minHeight = -1, preferredHeight = -1, flexibleHeight = -1; }
+    { public float minWidth = -1, preferredWidth = -1, flexibleWidth = -1, minHeight = -1, preferredHeight = -1; }
 
     public abstract class LayoutGroup : UIBehaviour
     {
@@ -350,7 +347,7 @@ namespace UnityEngine.UI
     public sealed class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
+        public FitMode verticalFit;
     }
 
     public static class LayoutRebuilder
@@ -374,7 +371,7 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, Baseline = 4098 }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, Center = 514, Right = 516, Baseline = 4098 }
 
     public class TMP_Text : MaskableGraphic
     {

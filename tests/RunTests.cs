@@ -84,12 +84,17 @@ namespace BetterQueue.Tests
         }
 
         [Fact]
-        public void ClientCubePicksThroughThePromptMessage()
+        public void ClientCubePicksThroughThePromptMessageAndAFailedPickCancelsItsReservation()
         {
-            Begin(plan: ("Syringe", 1));
+            var p = Begin(plan: ("Syringe", 2));
             StandIn.Game.JoinAsClient();
             Assert.False(Cube(ItemTier.Tier1));
             Assert.Equal(1, Has("Syringe"));
+            Object.Destroy(StandIn.Game.OpenCommandCube(ItemTier.Tier1).GetComponent<NetworkUIPromptController>());
+            Loop.Frame();
+            Assert.True(Shown("CommandPickerPanel"));
+            Assert.Equal(0, p.Live.PendingCount);
+            Assert.Equal(1, p.Live.Remaining(E("Syringe").id));
         }
 
         [Fact]
