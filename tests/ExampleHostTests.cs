@@ -32,6 +32,7 @@ namespace BetterQueue.Tests
             Assert.Contains("attack speed</style> by <style=cIsDamage>15%</style>.\n  <style=cStack>Stack: 0 (next: 1)</style>", output);
             Assert.Contains("<color=#9FD4FF>CommandoBody: Tier1 item</color>", output);
             Assert.Equal(0, host.ExitCode);
+            Directory.Delete(game, true);
         }
     }
 }

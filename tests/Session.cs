@@ -18,6 +18,7 @@ namespace BetterQueue.Tests
         internal static BetterQueuePlugin Start(Action<string> prepare = null, string profile = "Player", bool fresh = true)
         {
             StandIn.Game.Shutdown();
+            if (fresh && Game != null) Directory.Delete(Game, true);
             if (fresh || Game == null) Game = Path.Combine(Path.GetTempPath(), "bq-" + Guid.NewGuid().ToString("N"));
             var plugins = Path.Combine(Game, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);
