@@ -283,7 +283,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        None = 0, Tab = 9, Escape = 27,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt
     }
@@ -337,8 +337,8 @@ namespace StandIn
         public static readonly List<Component> Components = new List<Component>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         static readonly List<Action> later = new List<Action>();
-        /// <summary>Runs before each frame's updates (canvas layout, finished loads).</summary>
-        public static event Action BeforeUpdate, AfterLateUpdate;
+        /// <summary>Runs after each frame's LateUpdate (canvas layout and meshes).</summary>
+        public static event Action AfterLateUpdate;
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         internal static void Send(MonoBehaviour target, string message)
@@ -437,7 +437,6 @@ namespace StandIn
             Now += Step;
             var pending = later.ToArray(); later.Clear();
             foreach (var action in pending) action();
-            BeforeUpdate?.Invoke();
             var live = Components.OfType<MonoBehaviour>().Where(b => b.live).ToArray();
             foreach (var b in live) if (b.live && !b.started) { b.started = true; Send(b, "Start"); }
             foreach (var b in live) if (b.live) Send(b, "Update");

@@ -130,7 +130,6 @@ namespace RoR2
     {
         internal static GameObject[] prefabs = new GameObject[0];
         public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < prefabs.Length ? prefabs[(int)index] : null;
-        public static BodyIndex FindBodyIndex(string name) => (BodyIndex)Array.FindIndex(prefabs, p => p.name == name);
     }
 
     public class Run : MonoBehaviour

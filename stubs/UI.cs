@@ -85,11 +85,9 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem current { get; set; }
         public int pixelDragThreshold = 10;
-        public GameObject currentSelectedGameObject { get; private set; }
         GameObject hovered; PointerEventData pointer;
         public void SetSelectedGameObject(GameObject selected)
         {
-            currentSelectedGameObject = selected;
             if (selected) Execute<ISelectHandler>(selected, h => h.OnSelect(new BaseEventData(this)));
         }
 
