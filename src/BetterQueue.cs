@@ -178,10 +178,12 @@ namespace BetterQueue
     internal static class ItemArtwork
     {
         private static readonly Dictionary<string, AsyncOperationHandle<Sprite>> images = new Dictionary<string, AsyncOperationHandle<Sprite>>();
+        private static readonly Dictionary<Image, string> waiting = new Dictionary<Image, string>();
         internal static void Assign(Image target, ItemDef item)
         {
+            waiting.Remove(target);
             if (!item) { target.enabled = false; return; }
-            if (item.pickupIconSprite) { target.sprite = item.pickupIconSprite; return; }
+            if (item.pickupIconSprite) { target.sprite = item.pickupIconSprite; target.enabled = true; return; }
             var reference = item.pickupIconSpriteReference;
             if (reference == null || !reference.RuntimeKeyIsValid()) { target.enabled = false; return; }
             if (!images.TryGetValue(item.name, out var handle))
@@ -191,12 +193,14 @@ namespace BetterQueue
             }
             if (handle.IsDone) { target.sprite = handle.Result; target.enabled = target.sprite; return; }
             target.enabled = false;
-            handle.Completed += loaded => { if (target) { target.sprite = loaded.Status == AsyncOperationStatus.Succeeded ? loaded.Result : null; target.enabled = target.sprite; } };
+            waiting[target] = item.name;
+            handle.Completed += loaded => { if (target && waiting.TryGetValue(target, out var wanted) && wanted == item.name) { waiting.Remove(target); target.sprite = loaded.Status == AsyncOperationStatus.Succeeded ? loaded.Result : null; target.enabled = target.sprite; } };
         }
         internal static void Release()
         {
             foreach (var handle in images.Values) if (handle.IsValid()) Addressables.Release(handle);
             images.Clear();
+            waiting.Clear();
         }
     }
     internal static class ItemBrowser

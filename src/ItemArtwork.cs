@@ -16,9 +16,11 @@ namespace BetterQueue;
 internal static class ItemArtwork
 {
     private static readonly Dictionary<string, AsyncOperationHandle<Sprite>> images = new Dictionary<string, AsyncOperationHandle<Sprite>>();
+    private static readonly Dictionary<Image, string> waiting = new Dictionary<Image, string>();
 
     internal static void Assign(Image target, ItemDef item)
     {
+        waiting.Remove(target);
         if (!item)
         {
             target.enabled = false;
@@ -28,6 +30,7 @@ internal static class ItemArtwork
         if (item.pickupIconSprite)
         {
             target.sprite = item.pickupIconSprite;
+            target.enabled = true;
             return;
         }
 
@@ -53,13 +56,15 @@ internal static class ItemArtwork
             return;
         }
 
-        // The image stays hidden until loading ends, and the callback skips images destroyed in
-        // the meantime. A failed load leaves the image hidden with no sprite.
+        // The image stays hidden until loading ends, and the callback skips images destroyed or
+        // given another item in the meantime. A failed load leaves the image hidden with no sprite.
         target.enabled = false;
+        waiting[target] = item.name;
         handle.Completed += loaded =>
         {
-            if (target)
+            if (target && waiting.TryGetValue(target, out string wanted) && wanted == item.name)
             {
+                waiting.Remove(target);
                 target.sprite = loaded.Status == AsyncOperationStatus.Succeeded ? loaded.Result : null;
                 target.enabled = target.sprite;
             }
@@ -74,5 +79,6 @@ internal static class ItemArtwork
         }
         // Because the cache is emptied, a later Assign starts a fresh load.
         images.Clear();
+        waiting.Clear();
     }
 }

@@ -127,9 +127,12 @@ internal static class ItemDescription
         {
             try
             {
-                return qorDescription(item, master,
-                    master && master.inventory ? master.inventory.GetItemCountEffective(item.itemIndex) : 0)
-                    + Supplement(item, master);
+                string description = qorDescription(item, master,
+                    master && master.inventory ? master.inventory.GetItemCountEffective(item.itemIndex) : 0);
+                if (!string.IsNullOrEmpty(description))
+                {
+                    return description + Supplement(item, master);
+                }
             }
             catch (Exception error)
             {

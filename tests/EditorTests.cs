@@ -71,6 +71,10 @@ namespace BetterQueue.Tests
             Assert.True(Icon("Goat Hoof").enabled);
             Assert.Equal("texHoofIcon", Icon("Goat Hoof").sprite.name);
             Assert.False(Icon("Crowbar").enabled);
+            var reused = Icon("Crowbar"); ItemArtwork.Release();
+            ItemArtwork.Assign(reused, ItemBrowser.Find("Hoof")); ItemArtwork.Assign(reused, ItemBrowser.Find("Medkit"));
+            Assert.True(reused.enabled); Loop.Frame();
+            Assert.Equal("texMedkitIcon", reused.sprite.name);
             EventSystem.current.Hover(Session.Find("Soldier's Syringe", "Item library"));
             var tip = TooltipController.shownProvider;
             Assert.Equal("Soldier's Syringe", tip.titleText);
