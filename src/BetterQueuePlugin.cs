@@ -1,14 +1,11 @@
 using BepInEx;
 using BepInEx.Configuration;
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace BetterQueue
 {

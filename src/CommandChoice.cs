@@ -8,7 +8,6 @@
  */
 using RoR2;
 using RoR2.Artifacts;
-using BepInEx.Logging;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

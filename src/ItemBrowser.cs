@@ -9,9 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Reflection;
-using BepInEx.Logging;
-using UnityEngine;
 
 namespace BetterQueue;
 

@@ -8,7 +8,6 @@
 using RoR2;
 using System;
 using System.Reflection;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace BetterQueue;

@@ -5,7 +5,6 @@
  */
 using RoR2;
 using RoR2.UI;
-using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

@@ -1,4 +1,3 @@
-using RoR2;
 using RoR2.UI;
 using RoR2.UI.SkinControllers;
 using System;

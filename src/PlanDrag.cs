@@ -2,8 +2,6 @@
  * Forwards a queue tile's drag events to its BuildEditor. Only a left-button drag is begun, and
  * the tile reports itself to the editor when it is disabled.
  */
-using RoR2.UI;
-using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

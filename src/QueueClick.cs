@@ -5,14 +5,9 @@
  * entry's tier.
  */
 using RoR2;
-using RoR2.UI;
-using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace BetterQueue;
 

@@ -3,9 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO;
 using System.Linq;
-using RoR2;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -21,8 +19,6 @@ namespace HG
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
-
-namespace RoR2.Items { internal static class Namespace { } }
 
 namespace RoR2
 {

@@ -178,11 +178,6 @@ namespace BepInEx.Bootstrap
     }
 }
 
-namespace BepInEx.Logging
-{
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
-}
-
 namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
