@@ -20,9 +20,9 @@ internal static class ItemDescription
     /// Bound only when the method has this exact five-parameter signature and returns string;
     /// otherwise it stays null and the next source is tried.
     /// </summary>
-    private static Func<ItemDef, int, CharacterMaster, bool, bool, string> describe;
+    private static Func<ItemDef, int, CharacterMaster, bool, bool, string> lookingGlassDescription;
     private static bool qorResolved;
-    private static Func<ItemDef, string, CharacterMaster, string> ancientInfo;
+    private static Func<ItemDef, string, CharacterMaster, string> qorSupplement;
     private static Func<ItemDef, CharacterMaster, int, string> qorDescription;
 
     // Resolve QualityItemDescriptions.Supplement and QualityItemDescriptions.Describe
@@ -38,7 +38,7 @@ internal static class ItemDescription
                 null, new[] { typeof(ItemDef), typeof(string), typeof(CharacterMaster) }, null);
             if (supplement != null)
             {
-                ancientInfo = (Func<ItemDef, string, CharacterMaster, string>)
+                qorSupplement = (Func<ItemDef, string, CharacterMaster, string>)
                     Delegate.CreateDelegate(typeof(Func<ItemDef, string, CharacterMaster, string>), supplement);
             }
             MethodInfo describe = qoR?.GetMethod("Describe", BindingFlags.Public | BindingFlags.Static,
@@ -62,7 +62,7 @@ internal static class ItemDescription
         {
             // The second argument is the selected plan's body, or null when there is no plugin or
             // selection. An exception yields an empty supplement so the main text still shows.
-            return ancientInfo?.Invoke(item, BetterQueuePlugin.Instance?.Selected?.body, master) ?? "";
+            return qorSupplement?.Invoke(item, BetterQueuePlugin.Instance?.Selected?.body, master) ?? "";
         }
         catch (Exception error)
         {
@@ -89,7 +89,7 @@ internal static class ItemDescription
                     new[] { typeof(ItemDef), typeof(int), typeof(CharacterMaster), typeof(bool), typeof(bool) }, null);
                 if (method != null && method.ReturnType == typeof(string))
                 {
-                    describe = (Func<ItemDef, int, CharacterMaster, bool, bool, string>)Delegate.CreateDelegate(
+                    lookingGlassDescription = (Func<ItemDef, int, CharacterMaster, bool, bool, string>)Delegate.CreateDelegate(
                         typeof(Func<ItemDef, int, CharacterMaster, bool, bool, string>), method);
                 }
             }
@@ -98,14 +98,14 @@ internal static class ItemDescription
                 Warn(error);
             }
         }
-        if (describe != null)
+        if (lookingGlassDescription != null)
         {
             try
             {
                 // The count is the local player's effective stack, or 0 before a master or
                 // inventory exists.
                 int count = master && master.inventory ? master.inventory.GetItemCountEffective(item.itemIndex) : 0;
-                string description = describe(item, count, master, true, false);
+                string description = lookingGlassDescription(item, count, master, true, false);
                 // An empty result falls through to the next source, just as an exception does.
                 if (!string.IsNullOrEmpty(description))
                 {

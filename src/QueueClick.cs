@@ -16,10 +16,10 @@ internal sealed class QueueClick : MonoBehaviour, IPointerClickHandler
     private BuildEditor editor;
     private PlanEntry entry;
 
-    internal void Initialize(BuildEditor owner, PlanEntry step)
+    internal void Initialize(BuildEditor owner, PlanEntry target)
     {
         editor = owner;
-        entry = step;
+        entry = target;
     }
 
     public void OnPointerClick(PointerEventData data)
