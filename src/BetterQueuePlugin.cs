@@ -58,7 +58,7 @@ namespace BetterQueue
                     Inventory inv = displayInventory.GetValue(display) as Inventory;
                     if (inv)
                     {
-                        inv.onInventoryChanged -= (Action)System.Delegate.CreateDelegate(typeof(Action), display, inventoryChanged);
+                        inv.onInventoryChanged -= (Action)Delegate.CreateDelegate(typeof(Action), display, inventoryChanged);
                     }
                 }
                 return;

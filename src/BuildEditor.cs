@@ -126,10 +126,9 @@ namespace BetterQueue
                 Widgets.Clear(categoryList); categoryButtons.Clear();
                 foreach (var value in tiers)
                 {
-                    var selectedTier = value;
                     var button = Widgets.Button(categoryList, ItemBrowser.TierName(value), () =>
                     {
-                        tier = selectedTier; planView.GetComponent<ScrollRect>().verticalNormalizedPosition = 1;
+                        tier = value; planView.GetComponent<ScrollRect>().verticalNormalizedPosition = 1;
                         itemView.GetComponent<ScrollRect>().verticalNormalizedPosition = 1; Invalidate();
                     });
                     categoryColors = button.colors;
@@ -196,8 +195,7 @@ namespace BetterQueue
             foreach (var item in ItemBrowser.Items
                 .Where(i => i.tier.ToString() == tier && ItemBrowser.Matches(i, query)))
             {
-                var captured = item;
-                var button = Widgets.ItemButton(itemList, () => plugin.Add(captured, Amount()));
+                var button = Widgets.ItemButton(itemList, () => plugin.Add(item, Amount()));
                 Widgets.Icon(button.transform, item, 0.09f, 0.09f, 0.91f, 0.91f);
                 ItemTooltip.Attach(button.gameObject, item,
                     "Click to add - Ctrl adds 10 - Right-click removes");

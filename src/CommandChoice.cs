@@ -39,7 +39,7 @@ internal static class CommandChoice
     internal static void Clear() { submitting.Clear(); }
 
     internal static void Display(On.RoR2.PickupPickerController.orig_OnDisplayBegin original, PickupPickerController picker,
-        NetworkUIPromptController prompt, LocalUser user, RoR2.CameraRigController camera)
+        NetworkUIPromptController prompt, LocalUser user, CameraRigController camera)
     {
         BetterQueuePlugin plugin = BetterQueuePlugin.Instance;
         GameObject commandCube = CommandArtifactManager.commandCubePrefab;
@@ -85,7 +85,7 @@ internal static class CommandChoice
     }
 
     private static IEnumerator Submit(BetterQueuePlugin plugin, PickupPickerController picker,
-        NetworkUIPromptController prompt, LocalUser user, RoR2.CameraRigController camera,
+        NetworkUIPromptController prompt, LocalUser user, CameraRigController camera,
         On.RoR2.PickupPickerController.orig_OnDisplayBegin original, PlanEntry desired)
     {
         // Waits one frame, so the picker and plugin are checked again below, since either may have

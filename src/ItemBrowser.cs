@@ -140,7 +140,7 @@ internal static class ItemBrowser
             ItemTierDef def = ItemTierCatalog.GetItemTierDef(itemTier);
             if (def)
             {
-                return (UnityEngine.Color)ColorCatalog.GetColor(def.colorIndex);
+                return ColorCatalog.GetColor(def.colorIndex);
             }
         }
         // Unknown tier names, and tiers without a def, get this fixed grey.

@@ -7,12 +7,12 @@ using UnityEngine.UI;
 
 namespace BetterQueue
 {
-    internal sealed class LobbyTab : UnityEngine.MonoBehaviour
+    internal sealed class LobbyTab : MonoBehaviour
     {
         private HGHeaderNavigationController navigation;
-        private UnityEngine.GameObject panel, tab;
+        private GameObject panel, tab;
 
-        private static bool IsLoadout(HGHeaderNavigationController.Header header, UnityEngine.GameObject reference)
+        private static bool IsLoadout(HGHeaderNavigationController.Header header, GameObject reference)
         {
             if (!header.headerButton) return false;
             return header.headerButton.gameObject == reference ||
@@ -25,7 +25,7 @@ namespace BetterQueue
             var select = GetComponent<CharacterSelectController>();
             navigation = GetComponentsInChildren<HGHeaderNavigationController>(true)
                 .FirstOrDefault(n => n.headers != null && n.headers.Any(h => IsLoadout(h, select.loadoutHeaderButton)));
-            if (!navigation) { UnityEngine.Debug.LogWarning("[BetterQueue] Lobby navigation unavailable. F7 editor remains available in a run."); Destroy(this); return; }
+            if (!navigation) { Debug.LogWarning("[BetterQueue] Lobby navigation unavailable. F7 editor remains available in a run."); Destroy(this); return; }
             int index = navigation.headers.FindIndex(h => IsLoadout(h, select.loadoutHeaderButton));
             var loadout = navigation.headers[index];
             var rect = Widgets.Rect(loadout.headerRoot.transform.parent, "BetterQueue.BuildEditor");
@@ -39,7 +39,7 @@ namespace BetterQueue
             tab = UnityEngine.Object.Instantiate(loadout.headerButton.gameObject, loadout.headerButton.transform.parent, false);
             tab.name = "BetterQueue.QueueTab"; tab.SetActive(true);
             var button = tab.GetComponent<MPButton>();
-            button.interactable = true; button.onClick = new UnityEngine.UI.Button.ButtonClickedEvent();
+            button.interactable = true; button.onClick = new Button.ButtonClickedEvent();
             if (navigation.headerHighlightObject && navigation.headerHighlightObject.transform.IsChildOf(loadout.headerButton.transform))
             {
                 var clonedHighlight = tab.transform.Find(navigation.headerHighlightObject.name);

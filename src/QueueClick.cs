@@ -26,7 +26,7 @@ internal sealed class QueueClick : MonoBehaviour, IPointerClickHandler
     {
         if (data.button == PointerEventData.InputButton.Right)
         {
-            editor.Resize(entry, (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) ? 10 : 1);
+            editor.Resize(entry, BuildEditor.Amount());
         }
     }
 }

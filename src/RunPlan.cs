@@ -52,7 +52,7 @@ namespace BetterQueue
             foreach (var step in steps)
                 if (usable(step.entry.item))
                 {
-                    int reserved = pending.Count(r => r.Target == (object)step);
+                    int reserved = pending.Count(r => r.Target == step);
                     if (step.remaining > reserved && tiers.Add(step.entry.tier))
                     {
                         var entry = step.entry.Copy();
@@ -64,7 +64,7 @@ namespace BetterQueue
 
         public Reservation Reserve(string entryId)
         {
-            var step = steps.FirstOrDefault(s => s.entry.id == entryId && s.remaining > pending.Count(r => r.Target == (object)s));
+            var step = steps.FirstOrDefault(s => s.entry.id == entryId && s.remaining > pending.Count(r => r.Target == s));
             if (step == null) return null;
             var reservation = new Reservation { Item = step.entry.item, Target = step };
             pending.Add(reservation);
